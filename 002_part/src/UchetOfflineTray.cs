@@ -173,7 +173,7 @@ sealed class TrayApp : ApplicationContext
     {
         try
         {
-            Process.Start(new ProcessStartInfo(BaseUrl()) { UseShellExecute = true });
+            Shell.Open(BaseUrl());
         }
         catch (Exception ex)
         {
@@ -187,7 +187,7 @@ sealed class TrayApp : ApplicationContext
         {
             // The folder is created so the menu item works before any backup exists.
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true });
+            Shell.Open(dir);
         }
         catch (Exception ex)
         {
@@ -484,7 +484,7 @@ static class Program
                     // fallback.
                     if (m.Success && m.Groups[1].Value == "https") protocol = "https";
                 }
-                Process.Start(new ProcessStartInfo(protocol + "://127.0.0.1:" + port + "/") { UseShellExecute = true });
+                Shell.Open(protocol + "://127.0.0.1:" + port + "/");
             }
             catch { }
             return 0;
@@ -498,5 +498,18 @@ static class Program
         // Keeps the mutex reachable until the loop ends, so collection cannot free the name early.
         GC.KeepAlive(mutex);
         return 0;
+    }
+}
+
+static class Shell
+{
+    // Opens a URL or a folder with the user's program. Mono cannot shell-execute either, so on
+    // Unix xdg-open is started with the target instead.
+    public static void Open(string target)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+            Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false });
+        else
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
     }
 }
