@@ -224,6 +224,8 @@ sealed class TrayApp : ApplicationContext
             psi.RedirectStandardError = true;
             psi.EnvironmentVariables["NO_OPEN"] = "1";
 
+            // The previous server's process object is released before it is replaced.
+            if (_server != null) { _server.Dispose(); _server = null; }
             _server = Process.Start(psi);
             // Set even if Process.Start returns null, so the watchdog may retry.
             _startedByUs = true;
@@ -324,6 +326,7 @@ sealed class TrayApp : ApplicationContext
         }
         catch { }
 
+        if (_server != null) _server.Dispose();
         _server = null;
         // Also finds whatever is listening on the port, which covers a server this tray did not
         // start. Only a process named node or uchetofflineserver is killed.
@@ -508,8 +511,8 @@ static class Shell
     public static void Open(string target)
     {
         if (Environment.OSVersion.Platform == PlatformID.Unix)
-            Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false });
+            using (Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false })) { }
         else
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            using (Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })) { }
     }
 }
