@@ -45,13 +45,13 @@ sealed class TrayApp : ApplicationContext
             // Certificate errors are accepted only when the sender is an HttpWebRequest to a
             // loopback address, so the local https server can be probed while every other host
             // keeps normal validation. If either assignment throws, the tray still starts.
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+            ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
             {
                 if (errors == SslPolicyErrors.None) return true;
                 var request = sender as HttpWebRequest;
                 return request != null && request.RequestUri != null && request.RequestUri.IsLoopback;
             };
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         }
         catch { }
         BuildTray();
@@ -377,7 +377,7 @@ sealed class TrayApp : ApplicationContext
             req.Timeout = 1200;
             req.ReadWriteTimeout = 1200;
             using (var resp = (HttpWebResponse)req.GetResponse())
-            using (var sr = new System.IO.StreamReader(resp.GetResponseStream()))
+            using (var sr = new StreamReader(resp.GetResponseStream()))
             {
                 string body = sr.ReadToEnd();
                 // All three checks must pass: status 200 and a body containing both quoted
@@ -475,11 +475,11 @@ static class Program
                 int port = 4175;
                 string protocol = "http";
                 string dir = AppDomain.CurrentDomain.BaseDirectory;
-                string rf = System.IO.Path.Combine(dir, "data", "runtime.json");
-                if (!System.IO.File.Exists(rf)) rf = System.IO.Path.Combine(dir, "runtime.json");
-                if (System.IO.File.Exists(rf))
+                string rf = Path.Combine(dir, "data", "runtime.json");
+                if (!File.Exists(rf)) rf = Path.Combine(dir, "runtime.json");
+                if (File.Exists(rf))
                 {
-                    string json = System.IO.File.ReadAllText(rf, System.Text.Encoding.UTF8);
+                    string json = File.ReadAllText(rf, System.Text.Encoding.UTF8);
                     Match m = Regex.Match(json, "\"port\"\\s*:\\s*(\\d+)");
                     if (m.Success) port = int.Parse(m.Groups[1].Value);
                     m = Regex.Match(json, "\"protocol\"\\s*:\\s*\"([a-z]+)\"");
