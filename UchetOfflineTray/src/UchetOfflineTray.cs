@@ -11,7 +11,7 @@ using System.Drawing;
 
 sealed class TrayApp : ApplicationContext
 {
-    const int DefaultPort = 4175;
+    internal const int DefaultPort = 4175;
 
     readonly string _dir;
     readonly string _dataDir;
@@ -413,13 +413,12 @@ sealed class TrayApp : ApplicationContext
 
         try
         {
-            var p = Process.Start(new ProcessStartInfo("netstat", "-ano -p tcp")
+            using (var p = Process.Start(new ProcessStartInfo("netstat", "-ano -p tcp")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardOutput = true
-            });
-            using (p)
+            }))
             {
                 // The output is read to the end before waiting, so a full pipe cannot block
                 // netstat.
@@ -472,7 +471,7 @@ static class Program
             // Другая копия трея уже работает — просто открываем программу.
             try
             {
-                int port = 4175;
+                int port = TrayApp.DefaultPort;
                 string protocol = "http";
                 string dir = AppDomain.CurrentDomain.BaseDirectory;
                 string rf = Path.Combine(dir, "data", "runtime.json");
